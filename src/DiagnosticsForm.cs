@@ -176,7 +176,7 @@ namespace VelriDor
                     // the marker is missing, the failed lookup or Substring call ends in the
                     // generic warning.
                     string x = html.Substring(HTMLParser.GetCertFieldIndex(html, "generic-server-cert.gif", 0));
-                    int[] idxs = HTMLParser.IndexOfAll(x, "Subject :");
+                    var idxs = HTMLParser.IndexOfAll(x, "Subject :");
                     // Each "Subject :" position in the trimmed text starts one chain entry, added
                     // in document order.
                     foreach (int i in idxs)
