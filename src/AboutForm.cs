@@ -18,7 +18,7 @@ namespace VelriDor
         {
             InitializeComponent();
             lblName.Text = Utils.appName;
-            lblVersion.Text = string.Format("Version {0}", Application.ProductVersion);
+            lblVersion.Text = string.Format("Version {0}", typeof(AboutForm).Assembly.GetName().Version);
             lnkPage.Text = Utils.appPage;
         }
 

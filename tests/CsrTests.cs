@@ -60,6 +60,33 @@ namespace VelriDor.Tests
         }
 
         [Fact]
+        public void GenerateFromASelectedCertificateTakesItsSubject()
+        {
+            var cert = Certs.Stored("seed.example.test, O=Seed Org, OU=Web, L=Town, ST=Land, C=FR", StoreName.My, StoreLocation.CurrentUser);
+            try
+            {
+                using (var form = new MainForm())
+                {
+                    UI.Show(form);
+                    UI.Get<ListView>(form, "lvCert").Items.Cast<ListViewItem>().First(i => i.Text == "seed.example.test").Selected = true;
+                    UI.Run(() => UI.Click(form, "btnGenCsr_Click"), onForm: f =>
+                    {
+                        Assert.Equal("seed.example.test", UI.Get<TextBox>(f, "txCommonName").Text);
+                        Assert.Equal("Seed Org", UI.Get<TextBox>(f, "txOrg").Text);
+                        Assert.Equal("Web", UI.Get<TextBox>(f, "txDept").Text);
+                        Assert.Equal("Town", UI.Get<TextBox>(f, "txCity").Text);
+                        Assert.Equal("Land", UI.Get<TextBox>(f, "txState").Text);
+                        Assert.Equal("FR", UI.Get<ComboBox>(f, "cbCountry").SelectedValue);
+                    });
+                }
+            }
+            finally
+            {
+                Certs.Remove(StoreName.My, StoreLocation.CurrentUser, cert.Thumbprint);
+            }
+        }
+
+        [Fact]
         public void AnInvalidEmailIsRefused()
         {
             using (var form = new GenCSRForm())
@@ -123,6 +150,9 @@ namespace VelriDor.Tests
                 {
                     UI.Show(form);
                     Assert.Equal(new[] { "The selected certificate does not match the pending Certificate Request!" },
+                        UI.Run(() => UI.Click(form, "tsCompleteCsr_Click"), file: foreignFile));
+                    File.WriteAllText(foreignFile, "not a certificate");
+                    Assert.Equal(new[] { "Please select a valid certificate file!" },
                         UI.Run(() => UI.Click(form, "tsCompleteCsr_Click"), file: foreignFile));
 
                     Assert.Equal(new[] { "The Certificate Request was completed successfully!" },

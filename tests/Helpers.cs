@@ -75,6 +75,7 @@ namespace VelriDor.Tests
                     else if (f.Modal)
                     {
                         seen.Add(f.Text);
+                        Application.DoEvents(); // lets its Shown handler run first
                         if (onForm != null)
                             onForm(f);
                         if (f.Visible)
@@ -141,6 +142,17 @@ namespace VelriDor.Tests
             var data = new MemoryStream();
             store.Save(data, "test".ToCharArray(), new SecureRandom());
             return new X509Certificate2(data.ToArray(), "test", X509KeyStorageFlags.Exportable);
+        }
+
+        /// <summary>A new self-signed certificate, added to the store.</summary>
+        public static X509Certificate2 Stored(string cn, StoreName name, StoreLocation loc)
+        {
+            var key = NewKey();
+            var cert = Issue(cn, key.Public, key.Private);
+            var store = Open(name, loc);
+            store.Add(cert);
+            store.Close();
+            return cert;
         }
 
         public static X509Store Open(StoreName name, StoreLocation loc)
@@ -228,7 +240,18 @@ namespace VelriDor.Tests
             int free = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             new Thread(() => VendorService.Program.Main(new[] { free.ToString() })) { IsBackground = true }.Start();
-            Thread.Sleep(500);
+            for (int i = 0; i < 50; i++)
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", free).Close();
+                    break;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
             return free;
         });
 

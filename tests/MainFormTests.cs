@@ -16,11 +16,7 @@ namespace VelriDor.Tests
         [Fact]
         public void OpensOnPersonalAndListsItsCertificates()
         {
-            var key = Certs.NewKey();
-            var cert = Certs.Issue("Listed Test", key.Public, key.Private);
-            var store = Certs.Open(StoreName.My, StoreLocation.CurrentUser);
-            store.Add(cert);
-            store.Close();
+            var cert = Certs.Stored("Listed Test", StoreName.My, StoreLocation.CurrentUser);
             try
             {
                 using (var form = new MainForm())
@@ -40,11 +36,7 @@ namespace VelriDor.Tests
         [Fact]
         public void DeleteRemovesTheSelectedCertificateOnlyWhenConfirmed()
         {
-            var key = Certs.NewKey();
-            var cert = Certs.Issue("Delete Test", key.Public, key.Private);
-            var store = Certs.Open(StoreName.TrustedPeople, StoreLocation.CurrentUser);
-            store.Add(cert);
-            store.Close();
+            var cert = Certs.Stored("Delete Test", StoreName.TrustedPeople, StoreLocation.CurrentUser);
             try
             {
                 using (var form = new MainForm())
@@ -98,11 +90,7 @@ namespace VelriDor.Tests
         [Fact]
         public void DoubleClickDisplaysTheCertificate()
         {
-            var key = Certs.NewKey();
-            var cert = Certs.Issue("Display Test", key.Public, key.Private);
-            var store = Certs.Open(StoreName.My, StoreLocation.CurrentUser);
-            store.Add(cert);
-            store.Close();
+            var cert = Certs.Stored("Display Test", StoreName.My, StoreLocation.CurrentUser);
             try
             {
                 using (var form = new MainForm())

@@ -60,6 +60,10 @@ namespace VelriDor.Tests
                     Assert.Equal(new[] { "Subject: localhost" }, Texts(root.Nodes[3].Nodes.Cast<TreeNode>().Single().Nodes).Take(1));
                     Assert.Equal(new[] { "SSL Certificate is not valid" }, Texts(root.Nodes[4].Nodes));
 
+                    UI.Get<TextBox>(form, "txURL").Text = "127.0.0.1:1";
+                    Assert.Empty(UI.Run(() => UI.Click(form, "btnGet_Click")));
+                    Assert.Equal(new[] { "No SSL Certificate found" }, Texts(tree.Nodes[0].Nodes));
+
                     UI.Get<TextBox>(form, "txURL").Text = "nosuchhost.invalid";
                     Assert.Equal(new[] { "Please make sure that the entered server address is valid!" }, UI.Run(() => UI.Click(form, "btnGet_Click")));
                     Assert.Empty(tree.Nodes);

@@ -47,11 +47,7 @@ namespace VelriDor.Tests
         [Fact]
         public void ExportAndFriendlyNameWorkOnTheSelectedCertificate()
         {
-            var key = Certs.NewKey();
-            var cert = Certs.Issue("Export Test", key.Public, key.Private);
-            var store = Certs.Open(StoreName.My, StoreLocation.CurrentUser);
-            store.Add(cert);
-            store.Close();
+            var cert = Certs.Stored("Export Test", StoreName.My, StoreLocation.CurrentUser);
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".cer");
             try
             {
