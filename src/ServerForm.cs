@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
-using System.IO;
 using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
@@ -18,7 +17,6 @@ namespace VelriDor
         private Button btnGetCerts;
         private Button btnSave;
         private Button btnClose;
-        private SaveFileDialog dlgSave;
         private TreeView tvCerts;
 
         public ServerForm()
@@ -100,18 +98,7 @@ namespace VelriDor
                 return;
             }
 
-            dlgSave.FileName = string.Empty;
-            if (dlgSave.ShowDialog() == DialogResult.OK)
-            {
-                try
-                {
-                    File.WriteAllBytes(dlgSave.FileName, ((X509Certificate2)node.Tag).Export(X509ContentType.Cert));
-                }
-                catch (Exception ex)
-                {
-                    Utils.Error(ex.Message);
-                }
-            }
+            Wizard.InvokeExportWizard((X509Certificate2)node.Tag);
         }
 
         private void btnClose_Click(object sender, EventArgs e)
@@ -133,7 +120,6 @@ namespace VelriDor
             this.btnGetCerts = new Button();
             this.btnSave = new Button();
             this.btnClose = new Button();
-            this.dlgSave = new SaveFileDialog();
             this.tvCerts = new TreeView();
             this.SuspendLayout();
             // 
@@ -183,12 +169,6 @@ namespace VelriDor
             this.btnClose.Text = "Close";
             this.btnClose.UseVisualStyleBackColor = true;
             this.btnClose.Click += new EventHandler(this.btnClose_Click);
-            // 
-            // dlgSave
-            // 
-            this.dlgSave.DefaultExt = "cer";
-            this.dlgSave.Filter = "X.509 Certificate (*.cer)|*.cer";
-            this.dlgSave.Title = "Certificate export location";
             // 
             // tvCerts
             // 
