@@ -53,6 +53,7 @@ namespace VelriDor.Tests
         {
             var seen = new List<string>();
             var handled = new HashSet<Form>(Application.OpenForms.Cast<Form>());
+            var waiting = new HashSet<Form>();
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += delegate
             {
@@ -72,10 +73,11 @@ namespace VelriDor.Tests
                         controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
                         controls.OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
                     }
+                    else if (f.Modal && waiting.Add(f))
+                        handled.Remove(f); // answered on the next tick, after its Shown handler
                     else if (f.Modal)
                     {
                         seen.Add(f.Text);
-                        Application.DoEvents(); // lets its Shown handler run first
                         if (onForm != null)
                             onForm(f);
                         if (f.Visible)
