@@ -235,7 +235,7 @@ namespace VelriDor
             bool hasSAN = !string.IsNullOrEmpty(txSubject.Text.Trim()) && txSubject.Text.Trim().Contains(".");
 
             // create new form for send CSR
-            using (SendCSRForm sc = new SendCSRForm(txCSR.Text, isWild, hasSAN))
+            using (SendCSRForm sc = new SendCSRForm(_csr.CSRPem, isWild, hasSAN))
             {
                 sc.ShowDialog();
             }

@@ -22,9 +22,10 @@ namespace VelriDor
                 request.Method = "HEAD";
                 request.Timeout = 5000;
 
-                var response = request.GetResponse() as HttpWebResponse;
-                
-                return (response.StatusCode == HttpStatusCode.OK);
+                using (var response = request.GetResponse() as HttpWebResponse)
+                {
+                    return (response.StatusCode == HttpStatusCode.OK);
+                }
             }
             catch
             {
@@ -42,7 +43,7 @@ namespace VelriDor
             int pos;
 
             // strip off first part so IndexOf works right
-            while ((pos = haystack.IndexOf(needle)) > 0)
+            while ((pos = haystack.IndexOf(needle)) != -1)
             {
                 haystack = haystack.Substring(pos + needle.Length);
                 offset += pos;

@@ -74,6 +74,9 @@ namespace VelriDor
                 return;
             }
 
+            // A connection kept alive would skip the handshake, and with it the callback, next time.
+            ServicePointManager.FindServicePoint(new Uri(url)).CloseConnectionGroup(null);
+
             foreach (X509Certificate2 cert in chain)
             {
                 TreeNode node = tvCerts.Nodes.Add(cert.GetNameInfo(X509NameType.SimpleName, false));

@@ -47,9 +47,9 @@ namespace VelriDor
 
                 prop = prop + "=";
 
-                // The first occurrence of "prop=" anywhere is used, so "CN" also matches inside a
-                // longer key ending in "CN", e.g. in "OU=x, XCN=y".
-                int startIdx = subject.IndexOf(prop);
+                // Only a whole key matches: ", " is put in front of both, so "C" does not match
+                // inside "DC=x", and the index found is that of "prop=" in the subject itself.
+                int startIdx = (", " + subject).IndexOf(", " + prop);
 
                 if (startIdx == -1)
                 {

@@ -62,7 +62,7 @@ namespace VelriDor.Tests
         [Fact]
         public void GenerateFromASelectedCertificateTakesItsSubject()
         {
-            var cert = Certs.Stored("seed.example.test, O=Seed Org, OU=Web, L=Town, ST=Land, C=FR", StoreName.My, StoreLocation.CurrentUser);
+            var cert = Certs.Stored("seed.example.test, O=Seed Org, OU=Web, L=Town, ST=Land, C=FR, DC=example", StoreName.My, StoreLocation.CurrentUser);
             try
             {
                 using (var form = new MainForm())

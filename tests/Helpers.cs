@@ -215,10 +215,13 @@ namespace VelriDor.Tests
                         using (var ssl = new SslStream(client.GetStream()))
                         {
                             ssl.AuthenticateAsServer(Certificate);
+                            // Answers each request on the connection and keeps it open, as a server does.
                             var reader = new StreamReader(ssl);
-                            while (!string.IsNullOrEmpty(reader.ReadLine())) { }
-                            var answer = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
-                            ssl.Write(answer, 0, answer.Length);
+                            var answer = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\n\r\n");
+                            string line;
+                            while ((line = reader.ReadLine()) != null)
+                                if (line.Length == 0)
+                                    ssl.Write(answer, 0, answer.Length);
                         }
                     }
                     catch { }

@@ -26,6 +26,8 @@ namespace VelriDor.Tests
                 Assert.Empty(UI.Run(() => UI.Click(form, "btnGetCerts_Click")));
                 Assert.Equal(new[] { "localhost" }, Texts(tree.Nodes));
                 Assert.Contains("Thumbprint: " + server.Certificate.Thumbprint, Texts(tree.Nodes[0].Nodes));
+                Assert.Empty(UI.Run(() => UI.Click(form, "btnGetCerts_Click")));
+                Assert.Equal(new[] { "localhost" }, Texts(tree.Nodes));
 
                 string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".cer");
                 tree.SelectedNode = tree.Nodes[0].Nodes[0];
@@ -59,6 +61,7 @@ namespace VelriDor.Tests
                     Assert.Contains("Certificate name does not match 127.0.0.1", Texts(root.Nodes[2].Nodes));
                     Assert.Equal(new[] { "Subject: localhost" }, Texts(root.Nodes[3].Nodes.Cast<TreeNode>().Single().Nodes).Take(1));
                     Assert.Equal(new[] { "SSL Certificate is not valid" }, Texts(root.Nodes[4].Nodes));
+                    Assert.Equal(new[] { 0, 2 }, HTMLParser.IndexOfAll(".a.b", ".").Cast<int>());
 
                     UI.Get<TextBox>(form, "txURL").Text = "127.0.0.1:1";
                     Assert.Empty(UI.Run(() => UI.Click(form, "btnGet_Click")));
@@ -85,11 +88,15 @@ namespace VelriDor.Tests
                 {
                     UI.Show(form);
                     UI.Get<TextBox>(form, "txCommonName").Text = "*.example.test";
-                    UI.Get<TextBox>(form, "txCSR").Text = "-----BEGIN CERTIFICATE REQUEST-----\r\nMIIB\r\n-----END CERTIFICATE REQUEST-----";
+                    UI.Get<ComboBox>(form, "cbKeySize").SelectedIndex = 0;
+                    UI.Get<CheckBox>(form, "ckShowPK").Checked = true;
+                    UI.Click(form, "btnGen_Click");
                     var replies = new System.Collections.Generic.List<string>();
                     var result = DialogResult.None;
+                    string sent = null;
                     Action<Form> send = f =>
                     {
+                        sent = UI.Get<TextBox>(f, "txCSR").Text;
                         replies = UI.Run(() => UI.Click(f, "btnSend_Click"));
                         result = f.DialogResult;
                     };
@@ -98,6 +105,8 @@ namespace VelriDor.Tests
                     Assert.Equal(new[] { "VelriDor Manager - Send CSR to CA" }, UI.Run(() => UI.Click(form, "btnSendCA_Click"), onForm: send));
                     Assert.Matches(new Regex(@"^Order \d+ for Wildcard SSL received; awaiting payment\.$"), replies.Single());
                     Assert.Equal(DialogResult.OK, result);
+                    Assert.StartsWith("-----BEGIN CERTIFICATE REQUEST-----", sent);
+                    Assert.DoesNotContain("PRIVATE KEY", sent);
 
                     WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
                     UI.Run(() => UI.Click(form, "btnSendCA_Click"), onForm: send);
