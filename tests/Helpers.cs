@@ -32,9 +32,13 @@ namespace VelriDor.Tests
             return (T)form.GetType().GetField(field, All).GetValue(form);
         }
 
-        /// <summary>Shows a form as the program does, its Shown handler included.</summary>
+        /// <summary>
+        /// Shows a form as the program does, its Shown handler included. The main window opens on
+        /// Personal, which a new Mono home lacks, so that store is made first.
+        /// </summary>
         public static void Show(Form form)
         {
+            Certs.Open(StoreName.My, StoreLocation.CurrentUser).Close();
             form.Show();
             Application.DoEvents();
         }
