@@ -24,7 +24,7 @@ namespace VelriDor
 
         private void ServerForm_Shown(object sender, EventArgs e)
         {
-            Text = string.Format("{0} - SSL Diagnostics", "VelriDor Manager");
+            Text = string.Format("{0} - SSL Diagnostics", Utils.appName);
             txURL.Focus();
         }
 

@@ -58,7 +58,7 @@ namespace VelriDor
 
         private void GenCSRForm_Shown(object sender, EventArgs e)
         {
-            Text = string.Format("{0} - Generate CSR", "VelriDor Manager");
+            Text = string.Format("{0} - Generate CSR", Utils.appName);
 
             lblSubject.Text = string.Format("{0}\r\n\r\n{1}", "Subject Alternative Names", "(comma-separated or one per line)");
 
@@ -200,7 +200,7 @@ namespace VelriDor
             }
             catch (FileNotFoundException)
             {
-                Utils.Warn(string.Format("Your {0} installation seems to be corrupt!\r\nPlease reinstall the application to ensure proper functionality.\r\n\r\nFor details visit:\r\n{1}", "VelriDor Manager", "http://www.vendor.example/manager"));
+                Utils.Warn(string.Format("Your {0} installation seems to be corrupt!\r\nPlease reinstall the application to ensure proper functionality.\r\n\r\nFor details visit:\r\n{1}", Utils.appName, Utils.appPage));
             }
             catch (Exception ex)
             {

@@ -509,7 +509,7 @@ namespace VelriDor
 
 		private void MainForm_Shown(object sender, System.EventArgs e)
 		{
-			this.Text = toolTip.ToolTipTitle = "VelriDor Manager";
+			this.Text = toolTip.ToolTipTitle = Utils.appName;
 			btnDelete.Enabled = false;
 			try
 			{

@@ -26,7 +26,7 @@ namespace VelriDor
 
         private void ServerForm_Shown(object sender, EventArgs e)
         {
-            Text = string.Format("{0} - Server Certificates", "VelriDor Manager");
+            Text = string.Format("{0} - Server Certificates", Utils.appName);
             txURL.Focus();
         }
 
