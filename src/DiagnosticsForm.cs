@@ -22,7 +22,7 @@ namespace VelriDor
             InitializeComponent();
         }
 
-        private void ServerForm_Shown(object sender, EventArgs e)
+        private void DiagnosticsForm_Shown(object sender, EventArgs e)
         {
             Text = string.Format("{0} - SSL Diagnostics", Utils.appName);
             txURL.Focus();
@@ -324,7 +324,7 @@ namespace VelriDor
             this.ShowInTaskbar = false;
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "Check Server";
-            this.Shown += new EventHandler(this.ServerForm_Shown);
+            this.Shown += new EventHandler(this.DiagnosticsForm_Shown);
             this.ResumeLayout(false);
             this.PerformLayout();
         }

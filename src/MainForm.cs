@@ -439,7 +439,7 @@ namespace VelriDor
 			this.tsImport.Name = "tsImport";
 			this.tsImport.Size = new System.Drawing.Size(228, 22);
 			this.tsImport.Text = "Import";
-			this.tsImport.Click += new System.EventHandler(this.tsClassic_Click);
+			this.tsImport.Click += new System.EventHandler(this.tsImport_Click);
 			// 
 			// tsCompleteCsr
 			// 
@@ -727,7 +727,7 @@ namespace VelriDor
 			}
 		}
 
-		private void tsClassic_Click(object sender, System.EventArgs e)
+		private void tsImport_Click(object sender, System.EventArgs e)
 		{
 			if (Wizard.InvokeImportWizard(string.Empty))
 			{

@@ -29,12 +29,12 @@ namespace VelriDor.Tests
                     foreach (var c in cases)
                     {
                         File.WriteAllBytes(file, c.Item1.RawData);
-                        Assert.Empty(UI.Run(() => UI.Click(form, "tsClassic_Click"), file: file));
+                        Assert.Empty(UI.Run(() => UI.Click(form, "tsImport_Click"), file: file));
                         Assert.True(Certs.Contains(c.Item2, StoreLocation.CurrentUser, c.Item1.Thumbprint), c.Item1.Subject);
                     }
 
                     File.WriteAllText(file, "not a certificate");
-                    Assert.Single(UI.Run(() => UI.Click(form, "tsClassic_Click"), file: file));
+                    Assert.Single(UI.Run(() => UI.Click(form, "tsImport_Click"), file: file));
                 }
             }
             finally
