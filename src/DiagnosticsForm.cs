@@ -80,8 +80,7 @@ namespace VelriDor
             { strInfo = string.Empty; }
             if (!string.IsNullOrEmpty(strInfo))
             {
-                TreeNode nodeChild = coll.Add(string.Format(label, strInfo));
-                return nodeChild;
+                return coll.Add(string.Format(label, strInfo));
             }
             return null;
         }
@@ -106,15 +105,13 @@ namespace VelriDor
                 catch
                 { strInfo = string.Empty; }
 
-                string x = string.Format(label, strInfo);
-
-                TreeNodeCollection tc1 = tvResults.Nodes[tvResults.Nodes.Count - 1].Nodes;
-                TreeNodeCollection tc = tc1[tc1.Count - 1].Nodes;
+                TreeNodeCollection sections = tvResults.Nodes[tvResults.Nodes.Count - 1].Nodes;
+                TreeNodeCollection chainNodes = sections[sections.Count - 1].Nodes;
 
                 // A chain entry only shows when its "Issuer Name :" is found at or after start; if
                 // it is not found, parentItem is null and the next line throws, which drops into
                 // the outer catch and clears the whole tree.
-                TreeNode parentItem = AddChildIfExists(html, "Issuer Name :", "{0}", start, tc);
+                TreeNode parentItem = AddChildIfExists(html, "Issuer Name :", "{0}", start, chainNodes);
                 AddChildIfExists(html, "Subject :", "Subject: {0}", start, parentItem.Nodes);
                 AddChildIfExists(html, "<br>Valid from", "Valid from {0}", start, parentItem.Nodes);
             }
@@ -175,12 +172,12 @@ namespace VelriDor
                     // "Subject :" hits from the general section above it are not counted again. If
                     // the marker is missing, the failed lookup or Substring call ends in the
                     // generic warning.
-                    string x = html.Substring(HTMLParser.GetCertFieldIndex(html, "generic-server-cert.gif", 0));
-                    var idxs = HTMLParser.IndexOfAll(x, "Subject :");
+                    string chainHtml = html.Substring(HTMLParser.GetCertFieldIndex(html, "generic-server-cert.gif", 0));
+                    var idxs = HTMLParser.IndexOfAll(chainHtml, "Subject :");
                     // Each "Subject :" position in the trimmed text starts one chain entry, added
                     // in document order.
                     foreach (int i in idxs)
-                        this.AddCertChildNode(x, "Subject :", "Subject: {0}", i);
+                        this.AddCertChildNode(chainHtml, "Subject :", "Subject: {0}", i);
 
 
                     tvResults.Nodes[tvResults.Nodes.Count - 1].Nodes.Add("Status");

@@ -361,7 +361,7 @@ namespace VelriDor
                     break;
 
                 case "txSubject":
-                    lblInfo.Text = string.Format("{0}{1}", "Subject Alternative Names. Comma-separated or one per line.", "");
+                    lblInfo.Text = "Subject Alternative Names. Comma-separated or one per line.";
                     break;
 
                 case "txOrg":

@@ -37,7 +37,7 @@ namespace VelriDor
         /// Yields the position of each occurrence of needle in the original string, e.g. "a.b.c"
         /// with "." yields 1, then 3.
         /// </summary>
-        public static System.Collections.IEnumerable IndexOfAll(string haystack, string needle)
+        public static IEnumerable IndexOfAll(string haystack, string needle)
         {
             int offset = 0;
             int pos;
@@ -60,7 +60,7 @@ namespace VelriDor
         {
             string actualHost = host;
 
-            if (host.Split(Convert.ToChar("."))!=null && host.Split(Convert.ToChar(".")).Length==2)
+            if (host.Split('.')!=null && host.Split('.').Length==2)
             { 
                 actualHost = "www." + actualHost;
             }

@@ -61,7 +61,7 @@ namespace VelriDor
                 int endMarkerIdx = subject.IndexOf(", ", startIdx);
 
                 // if value is enclosed in quotes, find the closing quote
-                if (subject[startIdx] == Convert.ToChar("\""))
+                if (subject[startIdx] == '"')
                 {
                     int closingQuoteIdx = subject.IndexOf("\", ", startIdx);
                     endMarkerIdx = closingQuoteIdx == -1 ? -1 : closingQuoteIdx + 1;
